@@ -6,7 +6,6 @@ using DalbeVik.Windows.Services.Audio;
 using DalbeVik.Windows.Services.Brain;
 using DalbeVik.Windows.Services.Diagnostics;
 using DalbeVik.Windows.Services.Transcription;
-using DalbeVik.Windows.Services.Update;
 using DalbeVik.Windows.Utils;
 using DalbeVik.Windows.Views;
 using DalbeVik.Windows.Services;
@@ -473,11 +472,11 @@ public static class CommandRunner
                     reconnectBackoff,
                     reconnectBackoffMax,
                     reconnectJitter,
-                    onTranscript: null,
-                    onSpeechStateChange: null,
-                    ct: CancellationToken.None,
-                    mockLiveAudioPath: options.MockLiveAudioPath,
-                    mockLiveAudioLoop: options.MockLiveAudioLoop);
+                    onEvent: null,
+                    onAudioLevel: null,
+                    cancellationToken: CancellationToken.None,
+                    mockAudioPath: options.MockLiveAudioPath,
+                    mockAudioLoop: options.MockLiveAudioLoop);
                 return new CommandRunResult { ExitCode = 0 };
             }
             catch (Exception ex)
@@ -564,7 +563,7 @@ public static class CommandRunner
         var issues = PreflightChecker.RunPreflightChecks(
             config,
             captureDeviceName: captureDevice,
-            micDevice: micDevice,
+            micDeviceName: micDevice,
             requireStt: requireStt,
             requireLlm: requireLlm,
             checkMicVad: checkMicVad,

@@ -10,6 +10,8 @@ public static class AppLogger
     private static AppLogLevel _minLevel = AppLogLevel.Info;
     private static string? _logFilePath;
 
+    public static string? LogFilePath => _logFilePath;
+
     private static readonly Regex ApiKeyRegex = new(@"(?i)\b(?:sk|rk|pk)-[A-Za-z0-9_-]{12,}\b", RegexOptions.Compiled);
     private static readonly Regex LicenseRegex = new(@"\bOA-[A-Za-z0-9-]{6,}\b", RegexOptions.Compiled);
     private static readonly Regex EnvSecretRegex = new(@"(?i)\b(DEEPGRAM_API_KEY|OPENAI_API_KEY|LICENSE_KEY)\s*=\s*([^\s;]+)", RegexOptions.Compiled);

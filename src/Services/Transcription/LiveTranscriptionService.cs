@@ -52,7 +52,7 @@ public static class LiveTranscriptionService
             frameMs,
             maxDurationSeconds,
             loop: mockAudioLoop,
-            realtime: true,
+            paceRealtime: true,
             cancellationToken: producerCts.Token))
           {
             if (producerCts.IsCancellationRequested)
@@ -77,7 +77,7 @@ public static class LiveTranscriptionService
             channels: channels,
             frameMs: frameMs,
             maxDurationSeconds: maxDurationSeconds,
-            onLevel: onAudioLevel);
+            onAudioLevel: onAudioLevel);
 
           await foreach (var chunk in source.CaptureAsync(producerCts.Token))
           {
