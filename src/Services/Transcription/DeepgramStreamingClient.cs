@@ -74,10 +74,11 @@ public sealed class DeepgramStreamingClient
             {
                 return;
             }
-            catch (WebSocketException ex)
+            catch (Exception ex) when (ex is WebSocketException or OperationCanceledException)
             {
-                // A connection that opened starts the count again, so only failures in a row end
-                // the stream.
+                // A send that races a dropped connection reports the socket's abort as a
+                // cancellation. A connection that opened starts the count again, so only failures
+                // in a row end the stream.
                 failures = connected ? 1 : failures + 1;
                 AppTelemetry.Increment("deepgram.connection.failed");
                 if (failures > _maxReconnectRetries)
