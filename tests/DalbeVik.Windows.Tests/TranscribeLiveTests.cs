@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.WebSockets;
 using System.Threading.Channels;
-using DalbeVik.Windows.Models;
 using DalbeVik.Windows.Services.Diagnostics;
 using DalbeVik.Windows.Services.Transcription;
 
