@@ -77,7 +77,8 @@ public sealed class DiagnosticsTests
         AppLogger.Warning("Test", "licence {0} sent as {1}", "OA-ABCDEFGH", "{\"licenseKey\": \"OA-SECRET-1\"}");
         AppLogger.Error("Test", "Authorization: Bearer tok.en-123 and {0}", LicenseService.LicenseKeyName + " = OA-XYZ");
 
-        var lines = File.ReadAllLines(logPath);
+        // Tests in other classes may log meanwhile; only this test's source counts.
+        var lines = File.ReadAllLines(logPath).Where(line => line.Contains("| Test |", StringComparison.Ordinal)).ToArray();
         Assert.Equal(3, lines.Length);
         Assert.EndsWith("| WARNING | Test | DEEPGRAM_API_KEY=***; key ***", lines[0]);
         Assert.EndsWith("licence OA-A***EFGH sent as {\"licenseKey\": \"***\"}", lines[1]);
