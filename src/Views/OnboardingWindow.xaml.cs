@@ -175,17 +175,18 @@ public partial class OnboardingWindow : Window
         {
             await using var source = new LiveAudioChunkSource(device, 16000, 1, 20, 15, level => Dispatcher.BeginInvoke(() =>
             {
+                peak = Math.Max(peak, level);
                 _viewModel.CaptureMeterLevel = Math.Min(1, level * 4);
                 _viewModel.CaptureMeterText = $"Capture level: {level:F4}";
-            }));
-            await foreach (var chunk in source.CaptureAsync(cts.Token))
-            {
-                peak = Math.Max(peak, AudioConversion.ComputeRmsFromPcm16(chunk));
-                if (peak >= CaptureSignalThreshold && !_viewModel.AudioCalibrationPassed)
+                if (peak >= CaptureSignalThreshold && !_viewModel.AudioCalibrationPassed && _viewModel.CaptureDeviceName == device)
                 {
                     _viewModel.AudioCalibrationPassed = true;
                     _viewModel.CalibrationStatusText = "Audio signal confirmed on this device.";
                 }
+            }));
+            await foreach (var _ in source.CaptureAsync(cts.Token))
+            {
+                // Each chunk's level arrives through the callback above.
             }
         }
         catch (OperationCanceledException)
