@@ -55,7 +55,7 @@ public static class AutoUpdater
         });
     }
 
-    internal static async Task<(Version Version, string Url)> ReadManifestAsync(string appCastUrl)
+    private static async Task<(Version Version, string Url)> ReadManifestAsync(string appCastUrl)
     {
         using var client = new HttpClient();
         if (!string.IsNullOrWhiteSpace(HttpUserAgent))

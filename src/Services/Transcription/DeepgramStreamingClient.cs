@@ -102,7 +102,7 @@ public sealed class DeepgramStreamingClient
         }
     }
 
-    internal static string ResolveBaseUrl()
+    private static string ResolveBaseUrl()
     {
         var value = Environment.GetEnvironmentVariable(BaseUrlEnvKey);
         if (!Uri.TryCreate(string.IsNullOrWhiteSpace(value) ? DefaultBaseUrl : value.Trim(), UriKind.Absolute, out var uri) ||
@@ -215,7 +215,7 @@ public sealed class DeepgramStreamingClient
         }
     }
 
-    internal static TranscriptEvent? ParseEvent(byte[] json)
+    private static TranscriptEvent? ParseEvent(byte[] json)
     {
         using var document = JsonDocument.Parse(json);
         var root = document.RootElement;
