@@ -1,3 +1,4 @@
+using System.Globalization;
 using DalbeVik.Windows.Models;
 
 namespace DalbeVik.Windows.Utils;
@@ -405,7 +406,7 @@ public static class AppConfigLoader
             return i;
         }
 
-        if (double.TryParse(raw.ToString(), out var parsed))
+        if (double.TryParse(raw.ToString(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var parsed))
         {
             return parsed;
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Numerics;
 using DalbeVik.Windows.Models;
 
@@ -246,7 +247,7 @@ public static class CliParser
 
     private static double ParseDouble(string argument, string value)
     {
-        if (!double.TryParse(value, out var parsed))
+        if (!double.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var parsed))
         {
             throw new ArgumentException($"{argument} expects a numeric value.");
         }

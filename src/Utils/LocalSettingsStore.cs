@@ -93,8 +93,17 @@ public static class LocalSettingsStore
         Directory.CreateDirectory(directory);
 
         // Load has already decrypted protected keys, so every sensitive value is encrypted again
-        // below with the current user's key.
+        // below with the current user's key. Load gives an empty result for a file it cannot read,
+        // so such a file fails here instead of being overwritten.
+        var stored = File.Exists(settingsPath)
+            ? JsonConvert.DeserializeObject<JObject>(File.ReadAllText(settingsPath)) ?? new JObject()
+            : new JObject();
         var merged = Load(settingsPath);
+        if (merged.Count != stored.Count)
+        {
+            throw new InvalidDataException($"Settings file could not be read: {settingsPath}");
+        }
+
         foreach (var (key, value) in Clean(values))
         {
             merged[key] = value;

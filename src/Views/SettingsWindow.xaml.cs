@@ -96,10 +96,18 @@ public partial class SettingsWindow : Window
             pair => pair.Key,
             pair => (object?)(pair.Value is ComboBox combo ? combo.Text : ((TextBox)pair.Value).Text),
             StringComparer.OrdinalIgnoreCase);
-        LocalSettingsStore.Update(values, _settingsPath);
-        if (!string.IsNullOrWhiteSpace(LicenseKeyBox.Text))
+        try
         {
-            LicenseService.SaveLicenseKey(LicenseKeyBox.Text.Trim(), _settingsPath);
+            LocalSettingsStore.Update(values, _settingsPath);
+            if (!string.IsNullOrWhiteSpace(LicenseKeyBox.Text))
+            {
+                LicenseService.SaveLicenseKey(LicenseKeyBox.Text.Trim(), _settingsPath);
+            }
+        }
+        catch (Exception ex)
+        {
+            ShowStatus(SaveStatus, $"Could not save settings: {ex.Message}", ok: false);
+            return;
         }
 
         try

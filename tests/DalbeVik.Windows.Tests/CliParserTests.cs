@@ -1,3 +1,4 @@
+using System.Globalization;
 using DalbeVik.Windows.Utils;
 
 namespace DalbeVik.Windows.Tests;
@@ -7,12 +8,23 @@ public sealed class CliParserTests
     [Fact]
     public void Parse_ReadsFlagsAndValues()
     {
-        var options = CliParser.Parse(new[]
+        // "2.5" stays two and a half where the culture writes decimals with a comma.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
+        CliOptions options;
+        try
         {
-            "--transcribe-live", "--device-name", "CABLE Output", "--transcribe-seconds", "2.5", "--frame-ms", "40",
-            "--mock-live-audio", "q.wav", "--mock-live-audio-loop", "--deepgram-reconnect-retries", "3", "--no-preflight",
-            "--unknown-flag",
-        });
+            options = CliParser.Parse(new[]
+            {
+                "--transcribe-live", "--device-name", "CABLE Output", "--transcribe-seconds", "2.5", "--frame-ms", "40",
+                "--mock-live-audio", "q.wav", "--mock-live-audio-loop", "--deepgram-reconnect-retries", "3", "--no-preflight",
+                "--unknown-flag",
+            });
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
 
         Assert.True(options.TranscribeLive);
         Assert.Equal("CABLE Output", options.DeviceName);

@@ -1,3 +1,4 @@
+using System.Globalization;
 using DalbeVik.Windows.Utils;
 
 namespace DalbeVik.Windows.Tests;
@@ -21,7 +22,18 @@ public sealed class SettingsTests
         sandbox.SetVariable("LLM_MAX_TOKENS", "500");
         sandbox.SetVariable("OVERLAY_FONT_SIZE", " ");
 
-        var config = AppConfigLoader.LoadConfig(new Dictionary<string, object?> { ["LLM_TEMPERATURE"] = "0.7", ["LLM_MAX_TOKENS"] = null });
+        // A dot decimal reads the same where the culture writes decimals with a comma.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
+        AppConfig config;
+        try
+        {
+            config = AppConfigLoader.LoadConfig(new Dictionary<string, object?> { ["LLM_TEMPERATURE"] = "0.7", ["LLM_MAX_TOKENS"] = null });
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
 
         Assert.Equal(20, config.OverlayFontSize);
         Assert.Equal(60, config.OverlayOpacity);
@@ -179,6 +191,9 @@ public sealed class SettingsTests
 
         File.WriteAllText(path, "{ not json");
         Assert.Empty(LocalSettingsStore.Load(path));
+        // Update refuses a file it cannot read rather than overwriting the settings in it.
+        Assert.ThrowsAny<Exception>(() => LocalSettingsStore.Update(new Dictionary<string, object?> { ["AUDIO_CHANNELS"] = 1 }, path));
+        Assert.Equal("{ not json", File.ReadAllText(path));
         File.WriteAllText(path, "[1, 2]");
         Assert.Empty(LocalSettingsStore.Load(path));
     }

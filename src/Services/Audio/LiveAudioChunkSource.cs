@@ -147,8 +147,8 @@ public sealed class LiveAudioChunkSource : IAsyncDisposable
     {
         capture.DataAvailable += (_, args) =>
         {
-            // After cancellation, incoming buffers are discarded instead of queued.
-            if (cts.IsCancellationRequested) return;
+            // After cancellation or an error, incoming buffers are discarded instead of queued.
+            if (cts.IsCancellationRequested || captureState.ProducerError is not null) return;
 
             try
             {
@@ -170,10 +170,9 @@ public sealed class LiveAudioChunkSource : IAsyncDisposable
             }
             catch (Exception ex)
             {
-                // Record the error first, then cancel so later buffers are skipped, then complete
-                // the writer with the error.
+                // Record the error so later buffers are skipped, then complete the writer with it.
+                // The token is left alone: a cancelled read would hide the error as a cancel.
                 captureState.ProducerError = ex;
-                cts.Cancel();
                 output.Writer.TryComplete(ex);
             }
         };
@@ -199,7 +198,7 @@ public sealed class LiveAudioChunkSource : IAsyncDisposable
     {
         capture.DataAvailable += (_, args) =>
         {
-            if (cts.IsCancellationRequested) return;
+            if (cts.IsCancellationRequested || captureState.ProducerError is not null) return;
 
             try
             {
@@ -214,7 +213,6 @@ public sealed class LiveAudioChunkSource : IAsyncDisposable
             catch (Exception ex)
             {
                 captureState.ProducerError = ex;
-                cts.Cancel();
                 output.Writer.TryComplete(ex);
             }
         };
