@@ -214,7 +214,7 @@ public static class CommandRunner
                     requireStt: false,
                     requireLlm: true,
                     checkMicVad: false,
-                    checkCaptureDevice: true,
+                    checkCaptureDevice: false,
                     strict: options.StrictPreflight
                 );
                 if (preflightExitCode != 0)

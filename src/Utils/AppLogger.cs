@@ -162,6 +162,13 @@ public static class AppLogger
             return null;
         }
 
+        // Numbers and dates pass through, so the template's format specifiers and the invariant
+        // culture still apply to them.
+        if (value is IFormattable)
+        {
+            return value;
+        }
+
         if (value is not string text)
         {
             return RedactSecrets(value.ToString() ?? string.Empty);

@@ -160,7 +160,9 @@ public static class JobDescriptionLoader
         using var entryStream = entry.Open();
         using var reader = new StreamReader(entryStream);
         var xml = reader.ReadToEnd();
-        var text = WebUtility.HtmlDecode(Regex.Replace(xml, "<[^>]+>", " "));
+        // Paragraph ends become line breaks and other tags vanish, so a word split across runs
+        // stays whole.
+        var text = WebUtility.HtmlDecode(Regex.Replace(Regex.Replace(xml, "</w:p>", "\n"), "<[^>]+>", string.Empty));
         return NormalizeText(text);
     }
 

@@ -53,7 +53,7 @@ public sealed class QuestionAndPromptTests
 
         Assert.Equal("- Summary\n- Built Kafka pipelines\n- Tuned Postgres indexes for Kafka consumers",
             InterviewPromptBuilder.ExtractRelevantResumeContext("How did you use Kafka?", resume));
-        Assert.Equal("- Summary\n- Built Kafka pipelines\n- [Additional resume details omitted for brevity]",
+        Assert.Equal("- Summary\n- Built Kafka pipelines\n- [Additional details omitted for brevity]",
             InterviewPromptBuilder.ExtractRelevantResumeContext("How did you use Kafka?", resume, maxChars: 40));
         Assert.Equal("- Summ", InterviewPromptBuilder.ExtractRelevantResumeContext("Kafka?", resume, maxChars: 6));
         Assert.Equal("- Built Kafka pipelines\n- Planted trees",

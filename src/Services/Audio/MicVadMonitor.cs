@@ -72,7 +72,16 @@ public sealed class MicVadMonitor : IDisposable
 
             waveIn.DataAvailable += OnDataAvailable;
             waveIn.RecordingStopped += OnRecordingStopped;
-            waveIn.StartRecording();
+            try
+            {
+                waveIn.StartRecording();
+            }
+            catch
+            {
+                waveIn.Dispose();
+                throw;
+            }
+
             _waveIn = waveIn;
             AppLogger.Info(
                 "MicVadMonitor",

@@ -208,10 +208,10 @@ public static class InterviewPromptBuilder
 
         if (outputLines.Count == 0)
         {
-            // Only reached when even the first selected line exceeds maxChars; lines[0] is then
+            // Only reached when even the first selected line exceeds maxChars; that line is then
             // cut so "- " plus the text fits, keeping at least one character when maxChars is 2 or
             // less.
-            var first = lines[0];
+            var first = selectedLines[0];
             if (first.Length > maxChars - 2)
             {
                 first = first.Substring(0, Math.Max(1, maxChars - 2));
@@ -223,8 +223,8 @@ public static class InterviewPromptBuilder
         if (outputLines.Count < selectedLines.Count)
         {
             // The marker is appended after the budget check, so the result can run past maxChars
-            // by its length. The same wording is used for job-ad context too.
-            outputLines.Add("- [Additional resume details omitted for brevity]");
+            // by its length. Its wording fits resume and job-ad context alike.
+            outputLines.Add("- [Additional details omitted for brevity]");
         }
 
         return string.Join('\n', outputLines);

@@ -27,17 +27,17 @@ public static class LiveTranscriptionService
     bool mockAudioLoop = true)
   {
     var handler = onEvent ?? new ConsoleEventPrinter().Handle;
-    // The queue holds at most 100 chunks and discards the oldest when full, so live audio is never
-    // blocked by a slow network. At 20 ms frames, that is about 2 seconds of audio.
+    // The queue holds at most 100 chunks and discards and counts the oldest when full, so live
+    // audio is never blocked by a slow network. At 20 ms frames, that is about 2 seconds of audio.
+    long droppedChunks = 0;
     var queue = Channel.CreateBounded<byte[]>(new BoundedChannelOptions(capacity: 100)
     {
       SingleReader = true,
       SingleWriter = true,
       FullMode = BoundedChannelFullMode.DropOldest
-    });
+    }, _ => Interlocked.Increment(ref droppedChunks));
 
     Exception? producerError = null;
-    long droppedChunks = 0;
     using var producerCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
     var producerTask = Task.Run(async () =>
     {
@@ -61,8 +61,8 @@ public static class LiveTranscriptionService
             }
 
             onAudioLevel?.Invoke(AudioConversion.ComputeRmsFromPcm16(chunk));
-            // With DropOldest, TryWrite still accepts the chunk by evicting an older one. So this
-            // counter only grows once the writer has been completed.
+            // With DropOldest, TryWrite still accepts the chunk by evicting an older one, which
+            // the queue's callback counts; this branch counts writes after the writer completed.
             if (!queue.Writer.TryWrite(chunk))
             {
               Interlocked.Increment(ref droppedChunks);
