@@ -375,8 +375,8 @@ public static class AppConfigLoader
             return checked((int)d);
         }
 
-        // Parsing uses the current culture, the same as the double parse below.
-        if (int.TryParse(raw.ToString(), out var parsed))
+        // Parsing uses the invariant culture, the same as the double parse below.
+        if (int.TryParse(raw.ToString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsed))
         {
             return parsed;
         }

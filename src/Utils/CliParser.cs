@@ -237,7 +237,7 @@ public static class CliParser
 
     private static int ParseInt(string argument, string value)
     {
-        if (!int.TryParse(value, out var parsed))
+        if (!int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsed))
         {
             throw new ArgumentException($"{argument} expects an integer value.");
         }
