@@ -96,13 +96,10 @@ public partial class SettingsWindow : Window
             pair => pair.Key,
             pair => (object?)(pair.Value is ComboBox combo ? combo.Text : ((TextBox)pair.Value).Text),
             StringComparer.OrdinalIgnoreCase);
+        values[LicenseService.LicenseKeyName] = LicenseKeyBox.Text;
         try
         {
             LocalSettingsStore.Update(values, _settingsPath);
-            if (!string.IsNullOrWhiteSpace(LicenseKeyBox.Text))
-            {
-                LicenseService.SaveLicenseKey(LicenseKeyBox.Text.Trim(), _settingsPath);
-            }
         }
         catch (Exception ex)
         {
