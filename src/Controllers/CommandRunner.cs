@@ -35,8 +35,8 @@ public static class CommandRunner
         if (!string.IsNullOrWhiteSpace(options.SettingsPath))
         {
             var resolvedSettingsPath = Path.GetFullPath(options.SettingsPath);
-            Environment.SetEnvironmentVariable("DALBEVIK_SETTINGS_PATH", resolvedSettingsPath);
-            Environment.SetEnvironmentVariable("GHOST_SETTINGS_PATH", resolvedSettingsPath);
+            Environment.SetEnvironmentVariable(AppConfigLoader.SettingsEnvKey, resolvedSettingsPath);
+            Environment.SetEnvironmentVariable(AppConfigLoader.LegacySettingsEnvKey, resolvedSettingsPath);
         }
 
         AppConfig config;
@@ -106,7 +106,7 @@ public static class CommandRunner
                                       && (!options.MockInterviewer || options.MockLiveAudioPath is not null);
         if (shouldRunPreflight)
         {
-            var PreflightExitCode = RunPreflight(
+            var preflightExitCode = RunPreflight(
                 config,
                 options.DeviceName,
                 options.MicDeviceName,
@@ -116,7 +116,7 @@ public static class CommandRunner
                 checkCaptureDevice: options.MockLiveAudioPath is null,
                 strict: options.StrictPreflight
             );
-            return new CommandRunResult { ExitCode = PreflightExitCode };
+            return new CommandRunResult { ExitCode = preflightExitCode };
         }
 
         if (options.Settings)
