@@ -235,12 +235,12 @@ public static class AppConfigLoader
 
     public static string NormalizeDalbeVikApiBaseUrl(string? value)
     {
-        var fallback = string.IsNullOrWhiteSpace(value) ? DefaultDalbeVikApiBaseUrl : value.Trim();
+        var baseUrl = string.IsNullOrWhiteSpace(value) ? DefaultDalbeVikApiBaseUrl : value.Trim();
         // A value that does not parse as an absolute URI is passed through with only its trailing
         // slashes trimmed.
-        if (!Uri.TryCreate(fallback, UriKind.Absolute, out var uri))
+        if (!Uri.TryCreate(baseUrl, UriKind.Absolute, out var uri))
         {
-            return fallback.TrimEnd('/');
+            return baseUrl.TrimEnd('/');
         }
 
         var host = uri.Host.Equals(LegacyDalbeVikApiHost, StringComparison.OrdinalIgnoreCase)

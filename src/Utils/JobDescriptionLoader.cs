@@ -34,10 +34,10 @@ public static class JobDescriptionLoader
 
         if (!string.IsNullOrWhiteSpace(jobDescriptionPath))
         {
-            var (filePath, sourceLabel) = LoadJobDescriptionFile(jobDescriptionPath);
-            if (!string.IsNullOrWhiteSpace(filePath))
+            var (fileText, sourceLabel) = LoadJobDescriptionFile(jobDescriptionPath);
+            if (!string.IsNullOrWhiteSpace(fileText))
             {
-                chunks.Add(filePath);
+                chunks.Add(fileText);
                 sources.Add(sourceLabel);
             }
         }

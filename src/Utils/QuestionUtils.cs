@@ -82,8 +82,8 @@ public static class QuestionUtils
         }
 
         // Taking the first word keeps "is it" a question but not "island".
-        var firstSpace = lowered.Split(' ', 2, StringSplitOptions.None);
-        var firstWord = firstSpace.Length > 0 ? firstSpace[0] : lowered;
+        var firstWordAndRest = lowered.Split(' ', 2, StringSplitOptions.None);
+        var firstWord = firstWordAndRest.Length > 0 ? firstWordAndRest[0] : lowered;
         return QuestionStarters.Contains(firstWord);
     }
 

@@ -244,21 +244,21 @@ public static class InterviewPromptBuilder
 
     private static string BuildAnswerFormatGuidance(string questionStyle, string answerStyle)
     {
-        var stylePrefix = BuildStyleSpecificCommon(answerStyle);
+        var styleRules = BuildStyleSpecificRules(answerStyle);
         return questionStyle switch
         {
             "behavioral" =>
                 "- Use mini-STAR flow: Situation/Task -> Action -> Result -> Relevance\n"
                 + "- Emphasize ownership with first-person language (I led, I decided, I improved)\n"
                 + "- Include one measurable outcome when possible\n"
-                + stylePrefix,
+                + styleRules,
             "technical" =>
                 "- Use flow: Approach -> Trade-offs -> Validation -> Risk/Next step\n"
                 + "- Mention one practical metric, signal, or tool if available in resume evidence\n"
-                + stylePrefix,
+                + styleRules,
             _ =>
                 "- Start with a direct answer, then supporting evidence, then a short example\n"
-                + stylePrefix
+                + styleRules
         };
     }
 
@@ -266,9 +266,9 @@ public static class InterviewPromptBuilder
     /// Any answer style other than "concise" or "deep_technical" gets the middle limits of 4 to 6
     /// bullets and under 130 words.
     /// </summary>
-    private static string BuildStyleSpecificCommon(string answerStyle)
+    private static string BuildStyleSpecificRules(string answerStyle)
     {
-        var prefix = answerStyle switch
+        var rules = answerStyle switch
         {
             "concise" =>
                 "- Answer all parts of the interviewer question in one response\n"
@@ -290,6 +290,6 @@ public static class InterviewPromptBuilder
 
         // This keyword rule repeats the mandatory bullet format given in BuildMessages, so the two
         // strings should be changed together.
-        return prefix + "- Make every bullet follow the format '**Keyword:** message'\n";
+        return rules + "- Make every bullet follow the format '**Keyword:** message'\n";
     }
 }
